@@ -21,9 +21,9 @@ namespace ServiceRunner
 
 		public void Log(string format, params object[] arg)
 		{
-			if(_writer != null)
+			lock(_syncObject)
 			{
-				lock(_syncObject)
+				if(_writer != null)
 				{
 					_writer.Write("{0}    ", DateTime.Now.ToString(_timeStampFormat));
 					_writer.WriteLine(format, arg);
@@ -34,8 +34,12 @@ namespace ServiceRunner
 
 		public void Dispose()
 		{
-			_writer.Close();
-			_writer.Dispose();
+			lock(_syncObject)
+			{
+				_writer.Close();
+				_writer.Dispose();
+				_writer = null;
+			}
 		}
 
 		private StreamWriter _writer;

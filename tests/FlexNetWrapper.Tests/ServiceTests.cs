@@ -109,6 +109,18 @@ namespace ServiceRunner.Tests
 			Assert.False(Runs(dir));
 		}
 
+		// The killed licence server's output and exit events can still come after OnStop has disposed the log
+		[Fact]
+		public void LogDropsLinesThatComeAfterDispose()
+		{
+			string file = Path.GetTempFileName();
+			Logger logger = new Logger(file);
+			logger.Log("SCLS exited");
+			logger.Dispose();
+			logger.Log("License Server exited.");
+			Assert.EndsWith("SCLS exited" + Environment.NewLine, File.ReadAllText(file));
+		}
+
 		[Fact]
 		public void ServiceRefusesBadPortMissingLicenseFileAndMissingLicenseServer()
 		{
