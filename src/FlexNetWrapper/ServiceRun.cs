@@ -32,8 +32,8 @@ namespace ServiceRunner
 				// Load Configuration
 
 
-				INIManager.Instance.LoadINI(System.IO.Path.Combine(_appPath, "SCLS.ini"));
-				INIManager.Instance.SaveINI(System.IO.Path.Combine(_appPath, "SCLS.ini"));
+				INIManager.Instance.LoadINI(System.IO.Path.Combine(_appPath, Settings.INI));
+				INIManager.Instance.SaveINI(System.IO.Path.Combine(_appPath, Settings.INI));
 
 				// Prepare program startup
 				System.Diagnostics.ProcessStartInfo pInfo = new System.Diagnostics.ProcessStartInfo();
